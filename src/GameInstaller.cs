@@ -244,6 +244,35 @@ internal static partial class GameInstaller
         catch { }
     }
 
+    /// <summary>
+    /// Repeats DownloadOnce until the archive is whole, each try resuming from the partial file.
+    /// Gives up after a few failures in a row; a try that added bytes starts the count again.
+    /// Cancellation goes straight out.
+    /// </summary>
+    static async Task Download(BuildInfo Build, string Part, CancellationToken Token)
+    {
+        const int MaxFailures = 3;
+        int Failures = 0;
+
+        while (true)
+        {
+            long Before = File.Exists(Part) ? new FileInfo(Part).Length : 0;
+            try
+            {
+                await DownloadOnce(Build, Part, Token);
+                return;
+            }
+            catch (Exception) when (!Token.IsCancellationRequested)
+            {
+                long After = File.Exists(Part) ? new FileInfo(Part).Length : 0;
+                Failures = After > Before ? 1 : Failures + 1;
+                if (Failures >= MaxFailures) throw;
+            }
+
+            await Task.Delay(TimeSpan.FromSeconds(Failures), Token);
+        }
+    }
+
     /// <summary>One connection's worth of download, starting from the byte the file ends at and continuing until it ends or fails.</summary>
     static async Task DownloadOnce(BuildInfo Build, string Part, CancellationToken Token)
     {

@@ -7,7 +7,7 @@ internal class VivoxVoiceHandler
 {
     private const string EmbeddedName = "Dorvirex.Vivox.dll";
 
-    private static string GamePath = GlobalSettings.Options.FortnitePath;
+    private static string GamePath => GlobalSettings.Options.FortnitePath;
 
     public static async Task DownloadFile()
     {

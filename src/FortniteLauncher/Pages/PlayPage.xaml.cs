@@ -1,4 +1,3 @@
-using FortniteLauncher.Source.UI.Shell;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

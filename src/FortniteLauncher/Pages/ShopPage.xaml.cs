@@ -1,5 +1,3 @@
-using FortniteLauncher.Source.UI.Shell;
-using FortniteLauncher.Source.UI.Utils;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
