@@ -70,12 +70,14 @@ public class BackendState
     public List<Message> Messages { get; } = new();
 
     // Switches a test may set: every request dropped, the build withdrawn or advertised at another
-    // size, the archive without the game folders, and a pause between archive chunks.
+    // size, the archive without the game folders, a pause between archive chunks, and a number of
+    // archive requests that break off after their first chunk.
     public bool Down;
     public bool BuildAvailable = true;
     public long? AdvertisedBuildSize;
     public bool BrokenArchive;
     public int ArchiveChunkDelayMs;
+    public int ArchiveDrops;
 
     public string LastArchiveRange; // the Range header of the newest archive request
     public readonly DateTime StartedAt = DateTime.UtcNow;

@@ -252,6 +252,8 @@ static class Routes
         byte[] Archive = State.BrokenArchive ? State.ArchiveWithoutGame : State.Archive;
         string Range = Context.Request.Headers.Range.ToString();
         State.LastArchiveRange = Range;
+        bool Drop;
+        lock (State) { Drop = State.ArchiveDrops > 0; if (Drop) State.ArchiveDrops--; }
 
         long From = 0;
         Match Asked = Regex.Match(Range, @"^bytes=(\d+)-$");
@@ -274,6 +276,7 @@ static class Routes
             await Context.Response.Body.WriteAsync(Archive.AsMemory((int)At, (int)Math.Min(65536, Archive.Length - At)), Context.RequestAborted);
             await Context.Response.Body.FlushAsync(Context.RequestAborted);
             if (State.ArchiveChunkDelayMs > 0) await Task.Delay(State.ArchiveChunkDelayMs, Context.RequestAborted);
+            if (Drop) { Context.Abort(); return; }
         }
     };
 
