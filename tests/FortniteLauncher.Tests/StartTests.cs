@@ -13,8 +13,7 @@ public class StartTests
     {
         UserSettings.LoadSettings();
         string DeviceId = GlobalSettings.Options.DeviceId;
-        GlobalSettings.Options.Username = "Jonesy";
-        GlobalSettings.Options.IsSoundEnabled = true;
+        GlobalSettings.Options.PendingInstallDir = "/games";
         GlobalSettings.Options.PendingInstallSize = 123456789012;
         UserSettings.SaveSettings();
 
@@ -23,8 +22,7 @@ public class StartTests
 
         Assert.False(string.IsNullOrWhiteSpace(DeviceId));
         Assert.Equal(DeviceId, GlobalSettings.Options.DeviceId);
-        Assert.Equal("Jonesy", GlobalSettings.Options.Username);
-        Assert.True(GlobalSettings.Options.IsSoundEnabled);
+        Assert.Equal("/games", GlobalSettings.Options.PendingInstallDir);
         Assert.Equal(123456789012, GlobalSettings.Options.PendingInstallSize);
     }
 
