@@ -44,10 +44,10 @@ internal class Fortnite
                 if (!File.Exists(HelperPath))
                     continue;
 
-                Process Started = Process.Start(new ProcessStartInfo(HelperPath, Args) { UseShellExecute = false });
+                Process HelperProcess = Process.Start(new ProcessStartInfo(HelperPath, Args) { UseShellExecute = false });
                 lock (Helpers)
-                    Helpers.Add(Started);
-                Suspend(Started);
+                    Helpers.Add(HelperProcess);
+                Suspend(HelperProcess);
             }
 
             string ClientPath = GamePaths.Executables.FortniteClient.Process();

@@ -69,6 +69,9 @@ def generate(path):
 def main():
     out = sys.argv[1]
     os.makedirs(out, exist_ok=True)
+    for old in os.listdir(out):  # a page that was removed leaves nothing behind
+        if old.endswith('.g.cs'):
+            os.remove(os.path.join(out, old))
     for path in sys.argv[2:]:
         result = generate(path)
         if result:
