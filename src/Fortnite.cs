@@ -78,8 +78,8 @@ internal class Fortnite
     /// <summary>Ends the game when the launcher quits.</summary>
     public static void ShutdownWithGame()
     {
+        // The helpers are among the processes ended; OnClientExited then forgets them.
         Processes.ForceCloseFortnite();
-        EndHelpers();
         GameRunning = false;
     }
 
