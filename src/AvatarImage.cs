@@ -42,12 +42,14 @@ public static class AvatarImage
 
             byte[] Raw = Pixels.DetachPixelData();
             // Bgra8 gives four bytes per pixel; only B, G and R are lifted, and alpha at P + 3
-            // stays as decoded.
-            for (int P = 0; P + 2 < Raw.Length; P += 4)
+            // stays as decoded. WriteableBitmap expects premultiplied pixels, so the lifted
+            // colours are then scaled by alpha.
+            for (int P = 0; P + 3 < Raw.Length; P += 4)
             {
-                Raw[P] = Lift(Raw[P]);
-                Raw[P + 1] = Lift(Raw[P + 1]);
-                Raw[P + 2] = Lift(Raw[P + 2]);
+                int Alpha = Raw[P + 3];
+                Raw[P] = (byte)(Lift(Raw[P]) * Alpha / 255);
+                Raw[P + 1] = (byte)(Lift(Raw[P + 1]) * Alpha / 255);
+                Raw[P + 2] = (byte)(Lift(Raw[P + 2]) * Alpha / 255);
             }
 
             WriteableBitmap Bitmap = new((int)Decoder.PixelWidth, (int)Decoder.PixelHeight);

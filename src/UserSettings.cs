@@ -15,6 +15,10 @@ internal class UserSettings
     private const string DeviceKeyPath = @"Software\Dorvirex";
     private const string DeviceKeyPathAlt = @"Software\Dorvirex\Runtime";
 
+    // Set when a config file exists but couldn't be read, so the defaults used instead aren't
+    // saved over it.
+    private static bool LoadFailed;
+
     public static string EnsureDeviceId()
     {
         string currentId = GlobalSettings.Options?.DeviceId;
@@ -29,7 +33,8 @@ internal class UserSettings
             if (GlobalSettings.Options != null)
             {
                 GlobalSettings.Options.DeviceId = currentId;
-                SaveSettings();
+                if (!LoadFailed)
+                    SaveSettings();
             }
         }
 
@@ -106,6 +111,7 @@ internal class UserSettings
         }
 
         GlobalSettings.Options = config ?? GetDefaultConfig();
+        LoadFailed = config == null && File.Exists(SaveFile);
         EnsureDeviceId();
     }
 

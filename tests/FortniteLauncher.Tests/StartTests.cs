@@ -40,8 +40,8 @@ public class StartTests
         Assert.Equal("", GlobalSettings.Options.FortnitePath);
         Assert.False(GlobalSettings.Options.IsSoundEnabled);
         Assert.False(string.IsNullOrWhiteSpace(GlobalSettings.Options.DeviceId));
-        // The new id is saved, so the file is good again.
-        Assert.Contains(GlobalSettings.Options.DeviceId, File.ReadAllText(LauncherFixture.SettingsFile));
+        // The defaults aren't saved over the file that couldn't be read.
+        Assert.Equal(Content, File.ReadAllText(LauncherFixture.SettingsFile));
     }
 
     [Fact]

@@ -192,6 +192,8 @@ namespace FortniteLauncher.Pages
             }
 
             var data = await DorvirexApi.SearchPlayers(Email, Password, q);
+            // A reply for text that has changed since is dropped; the newer text has its own search.
+            if (AddBox.Text.Trim() != q) return;
             // A null response or a missing "results" field gives an empty list.
             var results = (data?["results"] as JArray ?? new JArray())
                 .Select(r => new FriendPerson
@@ -310,7 +312,7 @@ namespace FortniteLauncher.Pages
             ChatView.Visibility = Visibility.Collapsed;
             ListView.Visibility = Visibility.Visible;
             _chatTimer.Stop();
-            // Clearing the peer turns any chat refresh still pending into a no-op (line 480).
+            // Clearing the peer turns any chat refresh still pending into a no-op (see RefreshChat).
             _peer = "";
         }
 
@@ -331,9 +333,12 @@ namespace FortniteLauncher.Pages
 
         private async Task RefreshChat()
         {
-            if (string.IsNullOrEmpty(_peer)) return;
+            string peer = _peer;
+            if (string.IsNullOrEmpty(peer)) return;
 
-            var data = await DorvirexApi.GetMessages(Email, Password, _peer);
+            var data = await DorvirexApi.GetMessages(Email, Password, peer);
+            // A reply for a chat that was closed or switched meanwhile is dropped.
+            if (peer != _peer) return;
             // On failure the messages already shown stay as they are.
             if (data == null || (string?)data["status"] != "Success") return;
 
@@ -367,8 +372,12 @@ namespace FortniteLauncher.Pages
 
             // The box is cleared before awaiting so a second Enter can't resend the same text. The
             // sent message appears only once the refresh returns it.
+            string peer = _peer;
             ChatBox.Text = "";
-            await DorvirexApi.SendMessage(Email, Password, _peer, text);
+            var data = await DorvirexApi.SendMessage(Email, Password, peer, text);
+            // A failed send puts the text back for a retry, unless another chat is open by now.
+            if ((string?)data?["status"] != "Success" && peer == _peer && ChatBox.Text.Length == 0)
+                ChatBox.Text = text;
             await RefreshChat();
         }
 

@@ -29,7 +29,9 @@ namespace FortniteLauncher.Pages
             // _current.
             GreetingText.Text = Text.DisplayRandomGreeting().ToUpperInvariant();
             // Progress text only reaches the note while a launch is busy (see
-            // OnDownloadProgressChanged).
+            // OnDownloadProgressChanged). The handler is static and added once, so pages
+            // created later neither stay subscribed nor repeat it.
+            DownloadService.ProgressChanged -= OnDownloadProgressChanged;
             DownloadService.ProgressChanged += OnDownloadProgressChanged;
         }
 
@@ -172,7 +174,7 @@ namespace FortniteLauncher.Pages
 
         private void OnInstallerChanged() => Refresh();
 
-        private void OnDownloadProgressChanged(string Status)
+        private static void OnDownloadProgressChanged(string Status)
         {
             if (_busy)
                 SetNote(Status);

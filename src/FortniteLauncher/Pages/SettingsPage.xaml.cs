@@ -65,9 +65,11 @@ namespace FortniteLauncher.Pages
 
         public static void UpdateAvatar(string SkinUrl)
         {
-            // No-op when no settings page is loaded.
-            if (_current != null)
-                AvatarImage.Apply(SkinUrl, Source => _current.AvatarBrush.ImageSource = Source);
+            // No-op when no settings page is loaded. The page is held here, as unloading it
+            // clears _current before the image may arrive.
+            SettingsPage Target = _current;
+            if (Target != null)
+                AvatarImage.Apply(SkinUrl, Source => Target.AvatarBrush.ImageSource = Source);
         }
 
         private void ApplyNameAvailability()
