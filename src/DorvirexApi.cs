@@ -15,7 +15,7 @@ public class DorvirexApi
     {
         // Ten seconds bounds every call on this shared client, including avatar downloads.
         HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(10) };
-        Client.DefaultRequestHeaders.Add("X-Launcher-Version", "1.1.55");
+        Client.DefaultRequestHeaders.Add("X-Launcher-Version", Definitions.CurrentVersion);
         Client.DefaultRequestHeaders.Add("X-Dorvirex-Key", "YOUR_LAUNCHER_KEY");
         return Client;
     }
@@ -30,7 +30,7 @@ public class DorvirexApi
         /// <summary>
         /// Used when the server omits "build"; the failure path in GetStatus keeps it as well.
         /// </summary>
-        public string Build = "8.51";
+        public string Build = ProjectDefinitions.Build;
     }
 
     public static async Task < JObject > Get(string Path)
@@ -64,7 +64,7 @@ public class DorvirexApi
                 Lobbies = (int?)Data["lobbies"] ?? 0,
                 InMatch = (int?)Data["inMatch"] ?? 0,
                 Uptime = (long?)Data["uptime"] ?? 0,
-                Build = (string?)Data["build"] ?? "8.51"
+                Build = (string?)Data["build"] ?? ProjectDefinitions.Build
             };
         }
         catch

@@ -40,7 +40,7 @@ internal static partial class GameInstaller
         {
             Timeout = Timeout.InfiniteTimeSpan,
             DefaultRequestHeaders = {
-                { "X-Launcher-Version", "1.1.55" },
+                { "X-Launcher-Version", Definitions.CurrentVersion },
                 { "X-Dorvirex-Key", "YOUR_API_KEY" }
             }
         };

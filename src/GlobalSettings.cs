@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml;
 
 internal class GlobalSettings
 {
-    public static string Version = "1.1.55";
+    public static string Version = Definitions.CurrentVersion;
 
     public static Window Windows;
     public static AppConfig Options;

@@ -71,7 +71,7 @@ public sealed partial class DownloadsPage : Page
             };
             // InstallDir can be null here, and Path.Combine throws on null, hence the empty
             // fallback.
-            PathText.Text = Path.Combine(GameInstaller.InstallDir ?? "", "Dorvirex 8.51");
+            PathText.Text = Path.Combine(GameInstaller.InstallDir ?? "", GameInstaller.FolderName);
         }
         else if (Installed)
         {

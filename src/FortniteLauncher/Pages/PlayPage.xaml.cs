@@ -227,7 +227,7 @@ namespace FortniteLauncher.Pages
         private void OpenDiscord(object Sender, RoutedEventArgs Event)
         {
             // Any failure to open the link is ignored.
-            try { Process.Start(new ProcessStartInfo { FileName = "https://api.launcher.example/go/discord", UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo { FileName = ProjectDefinitions.Discord, UseShellExecute = true }); }
             catch { }
         }
     }
