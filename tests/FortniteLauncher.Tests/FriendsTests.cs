@@ -3,7 +3,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Jobs 16 and 17: friends and chat, between two accounts.
+// Friends and chat, between two accounts.
 [Collection("Launcher")]
 public class FriendsTests
 {

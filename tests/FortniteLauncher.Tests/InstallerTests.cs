@@ -2,7 +2,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Job 12: the game download in Library, against the stand-in server's archive.
+// The game download in Library, against the stand-in server's archive.
 [Collection("Launcher")]
 public class InstallerTests : IDisposable
 {

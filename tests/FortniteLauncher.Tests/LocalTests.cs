@@ -2,7 +2,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Jobs 4, 13 and 15: what stays on this machine.
+// What stays on this machine.
 [Collection("Launcher")]
 public class LocalTests
 {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Job 3: sign in through LoginPage's check against the stand-in server.
+// Sign in through LoginPage's check against the stand-in server.
 [Collection("Launcher")]
 public class LoginTests
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Jobs 7 and 8: play starts the stand-in game from a temporary install; closing ends it.
+// Play starts the stand-in game from a temporary install; closing ends it.
 [Collection("Launcher")]
 public class PlayTests : IDisposable
 {

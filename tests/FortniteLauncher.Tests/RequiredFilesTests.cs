@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Job 9: the server's files brought into the game folder before a launch.
+// The server's files brought into the game folder before a launch.
 [Collection("Launcher")]
 public class RequiredFilesTests : IDisposable
 {

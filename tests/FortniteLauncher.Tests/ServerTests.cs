@@ -3,7 +3,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Jobs 5, 11 and 14: the status line, the player summary, the leaderboard and the name change.
+// The status line, the player summary, the leaderboard and the name change.
 [Collection("Launcher")]
 public class ServerTests
 {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Job 10: the item shop's catalogue and purchases.
+// The item shop's catalogue and purchases.
 [Collection("Launcher")]
 public class ShopTests
 {

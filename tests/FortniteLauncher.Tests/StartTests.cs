@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Job 1: the start loads the settings (making the device id) and starts the QoS echo.
+// The start loads the settings (making the device id) and starts the QoS echo.
 [Collection("Launcher")]
 public class StartTests
 {

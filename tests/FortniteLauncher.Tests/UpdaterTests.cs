@@ -2,7 +2,7 @@ using Xunit;
 
 namespace FortniteLauncher.Tests;
 
-// Job 2: the launcher update's version check and download.
+// The launcher update's version check and download.
 [Collection("Launcher")]
 public class UpdaterTests
 {

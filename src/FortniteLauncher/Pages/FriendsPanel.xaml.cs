@@ -121,7 +121,7 @@ namespace FortniteLauncher.Pages
 
                     f.DotBrush = activity == "lobby" ? Res("GreenBrush") : activity == "in_match" ? Res("YellowBrush") : Res("FaintBrush");
                     // Only accepted friends show a dot, and not when offline. A missing activity
-                    // counts as offline (line 272).
+                    // counts as offline.
                     if (kind == "friend" && activity != "offline") f.DotVisibility = Visibility.Visible;
                     f.ActivityVisibility = string.IsNullOrEmpty(f.ActivityText) ? Visibility.Collapsed : Visibility.Visible;
 
