@@ -62,10 +62,10 @@ internal static partial class GameInstaller
     /// <summary>Asks the API for the build download.</summary>
     public static async Task<BuildInfo> GetBuild()
     {
-        var J = await DorvirexApi.Get("/api/v1/build");
-        var Url = (string)J["url"] ?? "";
+        var Data = await DorvirexApi.Get("/api/v1/build");
+        var Url = (string)Data["url"] ?? "";
         if (Url.StartsWith("/")) Url = "https://api.launcher-backend.example" + Url;
-        return new BuildInfo { Available = (bool?)J["available"] == true, Url = Url, Size = (long?)J["size"] ?? -1 };
+        return new BuildInfo { Available = (bool?)Data["available"] == true, Url = Url, Size = (long?)Data["size"] ?? -1 };
     }
 
     static string PartPath(string Dir) => Path.Combine(Dir, PartName);

@@ -27,14 +27,14 @@ public sealed class LeaderRow {
     private static readonly Brush NoRow = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 
     public static LeaderRow From(JToken Json, int Rank, string Me) {
-        string Nm = (string)Json["name"] ?? "";
+        string PlayerName = (string)Json["name"] ?? "";
         // An empty current name matches nothing, so rows whose name is missing (read as "") are
         // never marked as the player's. The match ignores case.
-        bool Mine = !string.IsNullOrEmpty(Me) && string.Equals(Nm, Me, StringComparison.OrdinalIgnoreCase);
+        bool Mine = !string.IsNullOrEmpty(Me) && string.Equals(PlayerName, Me, StringComparison.OrdinalIgnoreCase);
         // Missing wins show as 0, and missing level and tier as 1. Wins get culture group
         // separators, so 12345 becomes "12,345" in en-US. Ranks outside 1–3 get Plain.
         return new LeaderRow {
-            Name = Nm,
+            Name = PlayerName,
             RankText = Rank.ToString(),
             WinsText = ((int?)Json["wins"] ?? 0).ToString("N0"),
             LevelText = ((int?)Json["level"] ?? 1).ToString(),
